@@ -1,0 +1,9 @@
+namespace IscsiMate.Models;
+
+public enum LogLevel
+{
+    Info,
+    Success,
+    Warning,
+    Error,
+}
