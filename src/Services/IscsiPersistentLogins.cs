@@ -10,7 +10,7 @@ internal static class IscsiPersistentLogins
         uint byteCount = 0;
         uint status = NativeIscsi.ReportPersistentLogins(out _, nint.Zero, ref byteCount);
         if (status == 0 && byteCount == 0) return Array.Empty<PersistentLoginRecord>();
-        if (status != 0 && status != 122) throw Failure("读取开机自动连接", status);
+        if (status != 0 && status != NativeIscsi.ErrorInsufficientBuffer) throw Failure("读取开机自动连接", status);
         int size = Marshal.SizeOf<NativeIscsi.PersistentLoginInfoW>();
         for (int attempt = 0; attempt < 3; attempt++)
         {
@@ -24,7 +24,7 @@ internal static class IscsiPersistentLogins
                 status = NativeIscsi.ReportPersistentLogins(out uint count, buffer, ref byteCount);
                 // Error 122 means the list grew between calls; retry with the new byte count, at
                 // most three times in all.
-                if (status == 122) continue;
+                if (status == NativeIscsi.ErrorInsufficientBuffer) continue;
                 if (status != 0) throw Failure("读取开机自动连接", status);
                 // Reject a reported size larger than the buffer, or a count that cannot fit in it,
                 // before walking the records; error 13 marks the result as unusable.
@@ -62,7 +62,7 @@ internal static class IscsiPersistentLogins
                 Marshal.FreeHGlobal(buffer);
             }
         }
-        throw Failure("读取开机自动连接", 122);
+        throw Failure("读取开机自动连接", NativeIscsi.ErrorInsufficientBuffer);
     }
 
     internal static bool Matches(PersistentLoginRecord record, string iqn, string host, int port) =>

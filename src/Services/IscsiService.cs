@@ -76,7 +76,7 @@ public sealed class IscsiService
                 Socket = unchecked((ushort)portal.Port),
             };
             // The portal is matched by address and port only. The symbolic name is left empty.
-            var result = NativeIscsi.RemoveSendTargetPortal(null, uint.MaxValue, ref target);
+            var result = NativeIscsi.RemoveSendTargetPortal(null, NativeIscsi.AnyInitiatorPort, ref target);
             if (result != 0)
             {
                 throw Fail("移除发现门户", result);
@@ -124,7 +124,7 @@ public sealed class IscsiService
         {
             var addResult = NativeIscsi.AddSendTargetPortal(
                 null,
-                uint.MaxValue,
+                NativeIscsi.AnyInitiatorPort,
                 IntPtr.Zero,
                 0,
                 ref target);
@@ -152,7 +152,7 @@ public sealed class IscsiService
 
         // A failed refresh does not stop the scan, because ReportTargets can still return targets
         // that were found earlier.
-        var refreshResult = NativeIscsi.RefreshSendTargetPortal(null, uint.MaxValue, ref target);
+        var refreshResult = NativeIscsi.RefreshSendTargetPortal(null, NativeIscsi.AnyInitiatorPort, ref target);
         if (refreshResult != 0)
         {
             _log.Warn($"刷新门户返回 0x{refreshResult:X8}，继续读取目标列表");
@@ -231,8 +231,8 @@ public sealed class IscsiService
 
             var options = new NativeIscsi.LoginOptions
             {
-                InformationSpecified = 128,
-                AuthType = useChap ? 1 : 0,
+                InformationSpecified = NativeIscsi.LoginOptionAuthType,
+                AuthType = useChap ? NativeIscsi.AuthTypeChap : 0,
             };
             if (useChap)
             {
@@ -246,7 +246,7 @@ public sealed class IscsiService
                 // Setting these bits tells the call to read the username and password fields.
                 // Without them the CHAP data is ignored.
                 Marshal.WriteByte(passPtr, password.Length, 0);
-                options.InformationSpecified |= 96;
+                options.InformationSpecified |= NativeIscsi.LoginOptionUsername | NativeIscsi.LoginOptionPassword;
                 options.UsernameLength = (uint)username.Length;
                 options.PasswordLength = (uint)password.Length;
                 options.Username = userPtr;
@@ -278,7 +278,7 @@ public sealed class IscsiService
                             targetIqn,
                             0,
                             null,
-                            uint.MaxValue,
+                            NativeIscsi.AnyInitiatorPort,
                             selectedPortal,
                             0,
                             IntPtr.Zero,
@@ -347,11 +347,12 @@ public sealed class IscsiService
                             // Version is forced to 0 on every record, whatever value the stored
                             // record held.
                             recordOptions.Version = 0;
-                            // Only the bits masked by 0xE0 are cleared before this call's flags
-                            // are merged in. Any other flags already stored in the record stay as
-                            // they were. The auth type and the credential pointers are then always
+                            // Only the username, password and auth-type bits are cleared before
+                            // this call's flags are merged in. Any other flags already stored in
+                            // the record stay as they were. The auth type and the credential pointers are then always
                             // taken from this call's options.
-                            recordOptions.InformationSpecified &= ~0xE0u;
+                            recordOptions.InformationSpecified &= ~(NativeIscsi.LoginOptionUsername
+                                | NativeIscsi.LoginOptionPassword | NativeIscsi.LoginOptionAuthType);
                             recordOptions.InformationSpecified |= options.InformationSpecified;
                             recordOptions.AuthType = options.AuthType;
                             recordOptions.Username = options.Username;
@@ -375,7 +376,7 @@ public sealed class IscsiService
                                     targetIqn,
                                     0,
                                     record?.InitiatorInstance,
-                                    record?.InitiatorPortNumber ?? uint.MaxValue,
+                                    record?.InitiatorPortNumber ?? NativeIscsi.AnyInitiatorPort,
                                     recordPortalPtr,
                                     record?.SecurityFlags ?? 0,
                                     IntPtr.Zero,
@@ -545,7 +546,7 @@ public sealed class IscsiService
             };
             var result = NativeIscsi.RemovePersistentTarget(
                 initiator,
-                uint.MaxValue,
+                NativeIscsi.AnyInitiatorPort,
                 targetIqn,
                 ref linked);
             if (result == 0)
@@ -602,7 +603,7 @@ public sealed class IscsiService
                 {
                     return checked((int)count);
                 }
-                if (result == 122u)
+                if (result == NativeIscsi.ErrorInsufficientBuffer)
                 {
                     capacity *= 2;
                     continue;
@@ -643,7 +644,7 @@ public sealed class IscsiService
         {
             return new List<string>();
         }
-        if (result != 0 && result != 122u)
+        if (result != 0 && result != NativeIscsi.ErrorInsufficientBuffer)
         {
             throw Fail("读取目标列表", result);
         }
@@ -663,7 +664,7 @@ public sealed class IscsiService
                 Marshal.Copy(new byte[bytes], 0, buffer, bytes);
                 var returned = capacity;
                 result = NativeIscsi.ReportTargets(0, ref returned, buffer);
-                if (result == 122u)
+                if (result == NativeIscsi.ErrorInsufficientBuffer)
                 {
                     capacity = Math.Max(returned, capacity * 2);
                     continue;
@@ -718,7 +719,7 @@ public sealed class IscsiService
                     }
                     return portals;
                 }
-                if (result == 122u)
+                if (result == NativeIscsi.ErrorInsufficientBuffer)
                 {
                     count = Math.Max(count * 2, requested);
                     continue;
@@ -763,7 +764,7 @@ public sealed class IscsiService
         {
             return string.Empty;
         }
-        if (result != 0 && result != 122u)
+        if (result != 0 && result != NativeIscsi.ErrorInsufficientBuffer)
         {
             _log.Warn($"读取本机 iSCSI 名称失败：0x{result:X8}");
             return string.Empty;
@@ -779,7 +780,7 @@ public sealed class IscsiService
                 Marshal.Copy(bytes, 0, buffer, bytes.Length);
                 var returned = capacity;
                 result = NativeIscsi.ReportInitiatorList(ref returned, buffer);
-                if (result == 122u)
+                if (result == NativeIscsi.ErrorInsufficientBuffer)
                 {
                     capacity = Math.Max(returned, capacity * 2);
                     continue;
@@ -883,7 +884,7 @@ public sealed class IscsiService
         {
             throw new IscsiException(
                 "初始化 iSCSI",
-                5u,
+                NativeIscsi.ErrorAccessDenied,
                 "需要管理员权限才能启动 iSCSI 服务");
         }
 
