@@ -93,7 +93,6 @@ public partial class SettingsWindow : Window
     {
         // This path skips the main window's _dialogOpen flag; it is modal on top of settings,
         // which already holds that flag.
-        var dialog = new LogWindow(_viewModel.Log) { Owner = this };
-        dialog.ShowDialog();
+        new LogWindow(_viewModel.Log) { Owner = this }.ShowDialog();
     }
 }

@@ -116,11 +116,10 @@ public sealed class IscsiService
             Address = host,
             Socket = unchecked((ushort)port),
         };
+        var portalAdded = false;
         // This lookup swallows all errors and returns false. That only causes an add, and a
         // duplicate add is tolerated below.
-        var portalExists = PortalExists(host, port);
-        var portalAdded = false;
-        if (!portalExists)
+        if (!PortalExists(host, port))
         {
             var addResult = NativeIscsi.AddSendTargetPortal(
                 null,
@@ -272,8 +271,6 @@ public sealed class IscsiService
 
                     uint LoginWith(IntPtr selectedPortal)
                     {
-                        NativeIscsi.UniqueSessionId session;
-                        NativeIscsi.UniqueSessionId connection;
                         return NativeIscsi.LoginTarget(
                             targetIqn,
                             0,
@@ -286,8 +283,8 @@ public sealed class IscsiService
                             0,
                             IntPtr.Zero,
                             0,
-                            out session,
-                            out connection);
+                            out _,
+                            out _);
                     }
 
                     var loginResult = LoginWith(portalPtr);
@@ -366,8 +363,6 @@ public sealed class IscsiService
                             {
                                 Marshal.StructureToPtr(recordPortal, recordPortalPtr, false);
                                 Marshal.StructureToPtr(recordOptions, recordOptionsPtr, false);
-                                NativeIscsi.UniqueSessionId persistedSession;
-                                NativeIscsi.UniqueSessionId persistedConnection;
                                 // The second flag is 1 here, while the plain login passes 0. This
                                 // is the only LoginTarget call that can leave a startup entry
                                 // behind. The record's initiator, port and security flags are
@@ -384,8 +379,8 @@ public sealed class IscsiService
                                     0,
                                     IntPtr.Zero,
                                     1,
-                                    out persistedSession,
-                                    out persistedConnection);
+                                    out _,
+                                    out _);
                             }
                             finally
                             {
