@@ -333,7 +333,7 @@ public sealed class IscsiService
                         options.AuthType,
                         username,
                         IscsiPersistentLogins.Read,
-                        DisconnectPersistentLogin,
+                        RemovePersistentLogin,
                         record =>
                         {
                             // When no record exists, the current portal and options are used.
@@ -533,7 +533,7 @@ public sealed class IscsiService
         var initiator = GetInitiatorIqnCore();
         if (!string.IsNullOrWhiteSpace(initiator))
         {
-            var linked = new NativeIscsi.TargetPortal
+            var emptyPortal = new NativeIscsi.TargetPortal
             {
                 SymbolicName = string.Empty,
                 Address = string.Empty,
@@ -543,7 +543,7 @@ public sealed class IscsiService
                 initiator,
                 NativeIscsi.AnyInitiatorPort,
                 targetIqn,
-                ref linked);
+                ref emptyPortal);
             if (result == 0)
             {
                 removed++;
@@ -560,7 +560,7 @@ public sealed class IscsiService
         return removed;
     }
 
-    private static uint DisconnectPersistentLogin(PersistentLoginRecord record)
+    private static uint RemovePersistentLogin(PersistentLoginRecord record)
     {
         var portal = record.Portal;
         return NativeIscsi.RemovePersistentTarget(
