@@ -46,7 +46,6 @@ public partial class MainWindow : Window
         var maximized = WindowState == WindowState.Maximized;
         if (maximized)
         {
-            // 最大化时窗口会盖住任务栏，把上限钳到工作区以免把按钮行挤出底部
             MaxWidth = SystemParameters.WorkArea.Width;
             MaxHeight = SystemParameters.WorkArea.Height;
         }
@@ -88,7 +87,6 @@ public partial class MainWindow : Window
             // address box for first use.
             if (string.IsNullOrWhiteSpace(_viewModel.Host))
             {
-                // 首次使用时引导输入地址
                 HostBox.Focus();
             }
         }
@@ -332,7 +330,7 @@ public partial class MainWindow : Window
         await _viewModel.ProbeAsync();
     }
 
-    /// <summary>端口框只接受数字。</summary>
+    /// <summary>The port box accepts digits only.</summary>
     private void OnPortPreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
     {
         // A digit check on typed text alone misses pasted text, which OnPortPasting handles.

@@ -242,9 +242,9 @@ public sealed class IscsiService
                 Marshal.Copy(username, 0, userPtr, username.Length);
                 Marshal.Copy(password, 0, passPtr, password.Length);
                 Marshal.WriteByte(userPtr, username.Length, 0);
+                Marshal.WriteByte(passPtr, password.Length, 0);
                 // Setting these bits tells the call to read the username and password fields.
                 // Without them the CHAP data is ignored.
-                Marshal.WriteByte(passPtr, password.Length, 0);
                 options.InformationSpecified |= NativeIscsi.LoginOptionUsername | NativeIscsi.LoginOptionPassword;
                 options.UsernameLength = (uint)username.Length;
                 options.PasswordLength = (uint)password.Length;
@@ -614,7 +614,10 @@ public sealed class IscsiService
         return 0;
     }
 
-    /// <summary>登录完成后 iSCSI 服务可能还在枚举磁盘/注册块设备，首次调用可能返回 0。</summary>
+    /// <summary>
+    /// Right after a login the service may still be enumerating the disks, so the first read can
+    /// return 0.
+    /// </summary>
     private int GetDeviceCountWithRetry(IscsiSessionInfo session)
     {
         // This makes up to 7 reads with a 350 ms pause after each zero result, so a target that

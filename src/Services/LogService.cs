@@ -91,6 +91,6 @@ public sealed class LogService
                 File.AppendAllText(_logFile, line, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
             }
         }
-        catch { /* 日志不能影响主流程 */ }
+        catch { /* Logging must never break the caller. */ }
     }
 }
