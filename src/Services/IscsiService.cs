@@ -346,8 +346,8 @@ public sealed class IscsiService
                             recordOptions.Version = 0;
                             // Only the username, password and auth-type bits are cleared before
                             // this call's flags are merged in. Any other flags already stored in
-                            // the record stay as they were. The auth type and the credential pointers are then always
-                            // taken from this call's options.
+                            // the record stay as they were. The auth type and the credential
+                            // pointers are then always taken from this call's options.
                             recordOptions.InformationSpecified &= ~(NativeIscsi.LoginOptionUsername
                                 | NativeIscsi.LoginOptionPassword | NativeIscsi.LoginOptionAuthType);
                             recordOptions.InformationSpecified |= options.InformationSpecified;
